@@ -355,7 +355,7 @@ namespace DirListModule
 		        }
 				response.Write("<div style=\"float:left\">");
 				string sizeParam = "&PreviewSize=" + previewImageSize + "&ThumbnailSize=" + thumbnailImageSize + "&FullFitWidth=" + chgFitW + "&FullFitHeight=" + 0;
-				response.Write("<a title=\"" + GetFileInfomation(realPath, null) + "\" href=\"" + DirListModule.EscapeFileName(virtualPath) + hext + "?action=CreateFullViewPage&amp;File=" + Uri.EscapeDataString(fn)
+				response.Write("<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + DirListModule.EscapeFileName(virtualPath) + hext + "?action=CreateFullViewPage&amp;File=" + Uri.EscapeDataString(fn)
 				               + sizeParam + "\">　⇔　</a>");
 				response.Write("</div>");
 		        int chgFitH = 100;
@@ -365,7 +365,7 @@ namespace DirListModule
 		        }
 				response.Write("<div style=\"float:right\">");
 				sizeParam = "&PreviewSize=" + previewImageSize + "&ThumbnailSize=" + thumbnailImageSize + "&FullFitWidth=" + 0 + "&FullFitHeight=" + chgFitH;
-				response.Write("<a title=\"" + GetFileInfomation(realPath, null) + "\" href=\"" + DirListModule.EscapeFileName(virtualPath) + hext + "?action=CreateFullViewPage&amp;File=" + Uri.EscapeDataString(fn)
+				response.Write("<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + DirListModule.EscapeFileName(virtualPath) + hext + "?action=CreateFullViewPage&amp;File=" + Uri.EscapeDataString(fn)
 				               + sizeParam + "\">　⇕　</a>");
 				response.Write("</div>");
 		        string fnP = null;

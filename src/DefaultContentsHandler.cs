@@ -9,8 +9,8 @@ using System.Web;
 using System.IO.Compression;
 
 using SharpCompress.Common;
-using SharpCompress.Reader;
-using SharpCompress.Archive;
+using SharpCompress.Readers;
+using SharpCompress.Archives;
 using System.Configuration;
 
 namespace DirListModule
@@ -109,7 +109,7 @@ namespace DirListModule
 
                 if (archivedFileName != null)
                 {
-                    archivedFile = archive.Entries.FirstOrDefault(ae => !ae.IsDirectory && String.Equals(ae.FilePath, archivedFileName));
+                    archivedFile = archive.Entries.FirstOrDefault(ae => !ae.IsDirectory && String.Equals(ae.Key, archivedFileName));
 
                     if (archivedFile != null)
                     {
@@ -192,7 +192,7 @@ namespace DirListModule
 
                     if (archivedFileName != null)
                     {
-                        archivedFile = archive.Entries.FirstOrDefault(ae => !ae.IsDirectory && String.Equals(ae.FilePath, archivedFileName));
+                        archivedFile = archive.Entries.FirstOrDefault(ae => !ae.IsDirectory && String.Equals(ae.Key, archivedFileName));
                     }
                     else
                     {
@@ -200,13 +200,13 @@ namespace DirListModule
                             {
                                 if (!ae.IsDirectory)
                                 {
-                                    string ext = Path.GetExtension(ae.FilePath);
+                                    string ext = Path.GetExtension(ae.Key);
                                     string iext = imageHandleExtensions.FirstOrDefault(e => e.Equals(ext, StringComparison.OrdinalIgnoreCase));
                                     return iext != null;
                                 }
                                 return false;
                             }
-                        ).OrderBy(src => src.FilePath).ElementAtOrDefault(0);
+                        ).OrderBy(src => src.Key).ElementAtOrDefault(0);
                     }
 
                     if (archivedFile != null)
@@ -270,7 +270,7 @@ namespace DirListModule
 
                     if (archivedFileName != null)
                     {
-                        archivedFile = archive.Entries.FirstOrDefault(ae => !ae.IsDirectory && String.Equals(ae.FilePath, archivedFileName));
+                        archivedFile = archive.Entries.FirstOrDefault(ae => !ae.IsDirectory && String.Equals(ae.Key, archivedFileName));
                     }
                     else
                     {
@@ -278,13 +278,13 @@ namespace DirListModule
                             {
                                 if (!ae.IsDirectory)
                                 {
-                                    string ext = Path.GetExtension(ae.FilePath);
+                                    string ext = Path.GetExtension(ae.Key);
                                     string iext = imageHandleExtensions.FirstOrDefault(e => e.Equals(ext, StringComparison.OrdinalIgnoreCase));
                                     return iext != null;
                                 }
                                 return false;
                             }
-                        ).OrderBy(src => src.FilePath).ElementAtOrDefault(0);
+                        ).OrderBy(src => src.Key).ElementAtOrDefault(0);
                     }
 
                     if (archivedFile != null)
@@ -371,12 +371,12 @@ namespace DirListModule
                     {
                         if (!ae.IsDirectory)
                         {
-                            string ext = Path.GetExtension(ae.FilePath);
+                            string ext = Path.GetExtension(ae.Key);
                             string iext = imageHandleExtensions.FirstOrDefault(e => e.Equals(ext, StringComparison.OrdinalIgnoreCase));
 
                             if (iext != null)
                             {
-                                retFiles.Add(ae.FilePath);
+                                retFiles.Add(ae.Key);
                             }
                         }
                     }

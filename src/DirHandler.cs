@@ -41,7 +41,7 @@ namespace DirListModule
                             {
                                 string virtualFilePath = virtualDirPath + "/" + DirListModule.EscapeFileName(Path.GetFileName(file));
 
-                                IContentsHanderPlugin contentsHandlerPlugin = ContentsHandler.FindSuitableContentsHanderPlugin(context, virtualFilePath, file);
+                                IContentsHanderPlugin contentsHandlerPlugin = ContentsHandler.FindSuitableContentsHanderPlugin(context, virtualFilePath, file, null);
 
                                 if (contentsHandlerPlugin != null)
                                 {

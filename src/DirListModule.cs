@@ -100,6 +100,7 @@ namespace DirListModule
                 {
 						response.Write(HttpUtility.HtmlEncode(ex.ToString()));
                 }
+                app.CompleteRequest();
             }
         }
 
@@ -133,7 +134,7 @@ namespace DirListModule
         public static string GetPhysicalThemeDir(HttpContext context)
         {
             if (dirTheme == null)
-                dirTheme = Path.Combine(context.Request.PhysicalApplicationPath, GetThemeDirectory(context));
+                dirTheme = Path.Combine(context.Request.PhysicalApplicationPath, GetThemeDirectory(context).Replace(@"\", "/"));
 
             return dirTheme;
         }
