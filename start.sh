@@ -32,7 +32,7 @@ http {
   }
 }
 CONF
-fastcgi-mono-server4 --applications=/files:"$SITE" --socket=tcp:127.0.0.1:$FASTCGI_PORT &
+LD_LIBRARY_PATH="$SITE/bin" fastcgi-mono-server4 --applications=/files:"$SITE" --socket=tcp:127.0.0.1:$FASTCGI_PORT &
 nginx -c "$RUN/nginx.conf" &
 echo "Serving $SITE at http://localhost:$PORT/files/"
 wait

@@ -355,7 +355,7 @@ namespace DirListModule
 				ref IntPtr apidl,
 				ref Guid riid,
 				out int prgfInOut,
-				ref IUnknown ppvOut);
+				[In, Out] ref IUnknown ppvOut);
 
 			void GetDisplayNameOf(
 				IntPtr pidl,

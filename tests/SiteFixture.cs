@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
@@ -52,6 +53,29 @@ public sealed class SiteFixture : IDisposable
     public string Get(string url) => Client.GetStringAsync(url).Result;
 
     public byte[] GetBytes(string url) => Client.GetByteArrayAsync(url).Result;
+
+    /// <summary>A 24-bit BMP of one colour.</summary>
+    public static byte[] Bmp(int width, int height, byte shade = 90)
+    {
+        int stride = (width * 3 + 3) & ~3;
+        var bmp = new byte[54 + stride * height];
+        var w = new BinaryWriter(new MemoryStream(bmp));
+        w.Write((byte)'B'); w.Write((byte)'M'); w.Write(bmp.Length); w.Write(0); w.Write(54);
+        w.Write(40); w.Write(width); w.Write(height); w.Write((short)1); w.Write((short)24);
+        Array.Fill(bmp, shade, 54, bmp.Length - 54);
+        return bmp;
+    }
+
+    /// <summary>A zip holding the given entries.</summary>
+    public static void Zip(string path, params (string Name, byte[] Data)[] entries)
+    {
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (var (name, data) in entries)
+        {
+            using var s = zip.CreateEntry(name).Open();
+            s.Write(data);
+        }
+    }
 
     /// <summary>Width and height from a JPEG's start-of-frame segment.</summary>
     public static (int Width, int Height) JpegSize(byte[] jpeg)
