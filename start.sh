@@ -12,7 +12,7 @@ npm install --no-audit --no-fund --silent
 cp node_modules/jquery/dist/jquery.js node_modules/jquery-lazyload/jquery.lazyload.js "$SITE/themes/"
 
 RUN=$(mktemp -d)
-trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$RUN"' EXIT
+trap 'pkill -P $$; rm -rf "$RUN"; exit' EXIT INT TERM
 cat > "$RUN/nginx.conf" <<CONF
 daemon off;
 pid $RUN/nginx.pid;
