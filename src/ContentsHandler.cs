@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.IO;
 using System.Web;
@@ -25,7 +26,7 @@ namespace DirListModule
 	        }
 	        if (!supportedExtensions.ContainsKey(key))
 	        {
-	            supportedExtensions.Add(key, plugin);
+	            supportedExtensions.TryAdd(key, plugin);
 	        }
 	        return plugin;
 	    }
@@ -126,17 +127,17 @@ namespace DirListModule
 			string hext = ConfigurationManager.AppSettings["ContentsHandlerExt"];
 			string parametersText = GetParametersText(request);
 		    response.Write("<!DOCTYPE HTML><html><head><meta http-equiv=\"content-type\" content=\"text/html; charset=UTF-8\">"
-		                   + "<title>" + Path.GetFileName(realPath) + "</title>");
+		                   + "<title>" + HttpUtility.HtmlEncode(Path.GetFileName(realPath)) + "</title>");
 		    DirListModule.GetPhysicalThemeDir(context);
 		    string themeDir = DirListModule.GetThemeDirectory(context);
-		    string stDir = request.ApplicationPath + "/" + themeDir.Replace("\\", "/");
+		    string stDir = request.ApplicationPath.TrimEnd('/') + "/" + themeDir.Replace("\\", "/");
 		    string custom = "";
 			response.Write(custom);
 			string stc = stDir + "style.css";
 			string stj = stDir + "style.ashx?" + parametersText;
 			response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + stc + "\">\n"
 				+ "<link rel=\"stylesheet\" type=\"text/css\" href=\"" + stj + "\">\n");
-			String jsDir = context.Request.ApplicationPath + "/themes/";
+			String jsDir = context.Request.ApplicationPath.TrimEnd('/') + "/themes/";
 			response.Write("<script src=\"" + jsDir + "jquery.js\" type=\"text/javascript\"></script>\n" +
 			    "<script src=\"" + jsDir + "jquery.lazyload.js\" type=\"text/javascript\"></script>\n");
 		    response.Write("<script type=\"text/javascript\">$(function(){$(\"img.thumbnail\").lazyload({ threshold : 200, effect : \"fadeIn\" });});</script>\n");
@@ -144,7 +145,7 @@ namespace DirListModule
 		    try
 		    {
                 var dirs = request.Path.Split('/');
-                String linkDir = "http://" + request.Url.Host;
+                String linkDir = request.Url.GetLeftPart(UriPartial.Authority);
 		        response.Write("<h3>リスト : ");
 		        for (int i = 0; i < dirs.Length; i++)
 		        {
@@ -152,12 +153,12 @@ namespace DirListModule
 		            {
 		                string dirname = dirs[i].Substring(0, dirs[i].Length - hext.Length);
 		                linkDir += Uri.EscapeDataString(dirname);
-		                response.Write("<a href=\"" + request.Url + "\">" + dirname + "</a>");
+		                response.Write("<a href=\"" + request.Url + "\">" + HttpUtility.HtmlEncode(dirname) + "</a>");
 		            }
 		            else
 		            {
                         linkDir += Uri.EscapeDataString(dirs[i]);
-                        response.Write("<a href=\"" + linkDir + "/?" + parametersText + "\">" + dirs[i] + "►</a>");
+                        response.Write("<a href=\"" + linkDir + "/?" + parametersText + "\">" + HttpUtility.HtmlEncode(dirs[i]) + "►</a>");
 		                linkDir += "/";
 		            }
 		        }
@@ -169,11 +170,11 @@ namespace DirListModule
                     foreach (var fileName in plugin.RetreiveHandleContents(context, virtualPath, realPath))
                     {
 			            response.Write("<li>\n");
-			            response.Write("<a class=thumbnail href=\"" + virtualPath + hext + "?action=CreatePreviewPage&amp;File=" + Uri.EscapeDataString(fileName) + parametersText + "\">\n"
-			                           + "<img class=thumbnail src=\"" + stDir + "loading.gif\" data-original=\"" + virtualPath
+			            response.Write("<a class=thumbnail href=\"" + DirListModule.EscapeFileName(virtualPath) + hext + "?action=CreatePreviewPage&amp;File=" + Uri.EscapeDataString(fileName) + parametersText + "\">\n"
+			                           + "<img class=thumbnail src=\"" + stDir + "loading.gif\" data-original=\"" + DirListModule.EscapeFileName(virtualPath)
 			                           + hext + "?action=CreateThumbnail&amp;File=" + Uri.EscapeDataString(fileName) + parametersText + "\"></a><br>\n"
-			                           + "<a href=" + virtualPath + hext + "?action=CreateOriginal&amp;File=" + Uri.EscapeDataString(fileName)
-			                           + ">" + fileName + "</a>/<a href=" + virtualPath + ">" + Path.GetFileName(realPath) + "</a>\n");
+			                           + "<a href=\"" + DirListModule.EscapeFileName(virtualPath) + hext + "?action=CreateOriginal&amp;File=" + Uri.EscapeDataString(fileName)
+			                           + "\">" + HttpUtility.HtmlEncode(fileName) + "</a>/<a href=\"" + DirListModule.EscapeFileName(virtualPath) + "\">" + HttpUtility.HtmlEncode(Path.GetFileName(realPath)) + "</a>\n");
 			            response.Write("</li>\n");
                     }
                 }
@@ -193,17 +194,17 @@ namespace DirListModule
 			int previewImageSize = GetPreviewImageSize(request);
 			string parametersText = GetParametersText(request);
 		    response.Write("<!DOCTYPE HTML><html><head><meta http-equiv=\"content-type\" content=\"text/html; charset=UTF-8\">"
-		                   + "<title>" + Path.GetFileName(realPath) + "</title>");
+		                   + "<title>" + HttpUtility.HtmlEncode(Path.GetFileName(realPath)) + "</title>");
 		    DirListModule.GetPhysicalThemeDir(context);
 		    string themeDir = DirListModule.GetThemeDirectory(context);
-		    string stDir = request.ApplicationPath + "/" + themeDir.Replace("\\", "/");
+		    string stDir = request.ApplicationPath.TrimEnd('/') + "/" + themeDir.Replace("\\", "/");
 		    string custom = "";
 			response.Write(custom);
 			string stc = stDir + "style.css";
 			string stj = stDir + "style.ashx?" + parametersText;
 			response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + stc + "\">\n"
 				+ "<link rel=\"stylesheet\" type=\"text/css\" href=\"" + stj + "\">\n");
-			String jsDir = context.Request.ApplicationPath + "/themes/";
+			String jsDir = context.Request.ApplicationPath.TrimEnd('/') + "/themes/";
 			response.Write("<script src=\"" + jsDir + "jquery.js\" type=\"text/javascript\"></script>\n" +
 			    "<script src=\"" + jsDir + "jquery.lazyload.js\" type=\"text/javascript\"></script>\n");
 		    response.Write("<script type=\"text/javascript\">$(function(){$(\"img.thumbnail\").lazyload({ threshold : 200, effect : \"fadeIn\" });});</script>\n");
@@ -213,7 +214,7 @@ namespace DirListModule
 		        string fn = Uri.UnescapeDataString(request.QueryString.Get("File"));
 		        int pos = request.Path.Length;
                 var dirs = request.Path.Split('/');
-                String linkDir = "http://" + request.Url.Host;
+                String linkDir = request.Url.GetLeftPart(UriPartial.Authority);
 		        response.Write("<h3>プレビュー : ");
 		        int i;
 		        for (i = 0; i < dirs.Length; i++)
@@ -221,13 +222,13 @@ namespace DirListModule
 		            if (i == dirs.Length - 1)
 		            {
 		                response.Write("<a href=\"" + DirListModule.EscapeFileName(virtualPath) + hext + "?action=CreateListingPage" + parametersText + "\">"
-		                               + dirs[i].Substring(0, dirs[i].Length - hext.Length) + "</a>►<a href=\"" + DirListModule.EscapeFileName(virtualPath)
+		                               + HttpUtility.HtmlEncode(dirs[i].Substring(0, dirs[i].Length - hext.Length)) + "</a>►<a href=\"" + DirListModule.EscapeFileName(virtualPath)
 		                               + hext + "?action=CreateOriginal&amp;File=" + Uri.EscapeDataString(fn) + "\">" + HttpUtility.HtmlEncode(fn) + "</a>");
 		            }
 		            else
 		            {
-		                linkDir += dirs[i];
-		                response.Write("<a href=\"" + linkDir + "/?" + parametersText + "\">" + dirs[i] + "►</a>");
+		                linkDir += Uri.EscapeDataString(dirs[i]);
+		                response.Write("<a href=\"" + linkDir + "/?" + parametersText + "\">" + HttpUtility.HtmlEncode(dirs[i]) + "►</a>");
 		                linkDir += "/";
 		            }
 		        }
@@ -243,17 +244,17 @@ namespace DirListModule
 		            nextvpP = p1.Value.Key;
 		            if (fnP != null)
 		            {
-		                response.Write("<a class=thumbnail href=\"" + nextvpP + hext + "?action=CreatePreviewPage&amp;File=" + Uri.EscapeDataString(fnP) + parametersText
-		                               + "\">\n<img class=thumbnail src=\"" + nextvpP + hext + "?action=CreateThumbnail&amp;File=" + Uri.EscapeDataString(fnP)
+		                response.Write("<a class=thumbnail href=\"" + DirListModule.EscapeFileName(nextvpP) + hext + "?action=CreatePreviewPage&amp;File=" + Uri.EscapeDataString(fnP) + parametersText
+		                               + "\">\n<img class=thumbnail name=\"previmg\" src=\"" + DirListModule.EscapeFileName(nextvpP) + hext + "?action=CreateThumbnail&amp;File=" + Uri.EscapeDataString(fnP)
 		                               + parametersText + "\"><br>◀</A><br>\n"
-		                               + "<a href=\"" + nextvpP + hext + "?action=CreateOriginal&amp;File=" + Uri.EscapeDataString(fnP) + "\">" + Path.GetFileName(fnP)
-		                               + "</a>/<a href=\"" + nextvpP + "\">" + Path.GetFileName(nextvpP) + "</a>\n");
+		                               + "<a href=\"" + DirListModule.EscapeFileName(nextvpP) + hext + "?action=CreateOriginal&amp;File=" + Uri.EscapeDataString(fnP) + "\">" + HttpUtility.HtmlEncode(Path.GetFileName(fnP))
+		                               + "</a>/<a href=\"" + DirListModule.EscapeFileName(nextvpP) + "\">" + HttpUtility.HtmlEncode(Path.GetFileName(nextvpP)) + "</a>\n");
 		            }
 		        }
 		        response.Write("</li>\n");
 		        response.Write("<li class=\"li_preview\">\n");
-		        string prurl = "<a href=\"" + DirListModule.EscapeFileName(virtualPath) + "?action=CreateFullViewPage&amp;File=" + Uri.EscapeDataString(fn)
-		                       + parametersText + "\">" + virtualPath + "</a>";
+		        string prurl = "<a href=\"" + DirListModule.EscapeFileName(virtualPath) + hext + "?action=CreateFullViewPage&amp;File=" + Uri.EscapeDataString(fn)
+		                       + parametersText + "\">" + HttpUtility.HtmlEncode(virtualPath) + "</a>";
                 var plugin = ContentsHandler.FindSuitableContentsHanderPlugin(context, virtualPath, realPath, fn);
                 if (plugin != null)
                 {
@@ -272,10 +273,10 @@ namespace DirListModule
 		            nextvpN = p2.Value.Key;
 		            if (fnN != null)
 		            {
-		                response.Write("<a class=thumbnail href=\"" + nextvpN + hext + "?action=CreatePreviewPage&amp;File=" + Uri.EscapeDataString(fnN)
-		                               + parametersText + "\">\n<img class=thumbnail src=\"" + nextvpN + hext + "?action=CreateThumbnail&amp;File=" + Uri.EscapeDataString(fnN)
-		                               + parametersText + "\"><br>▶</A><br>\n<a href=\"" + DirListModule.EscapeFileName(nextvpN) + hext + "?action=CreateOriginal&amp;File=" + Uri.EscapeDataString(fnN) + "\">" + Path.GetFileName(fnN)
-		                               + "</a>/<a href=\"" + DirListModule.EscapeFileName(nextvpN) + "\">" + Path.GetFileName(nextvpN) + "</a>\n");
+		                response.Write("<a class=thumbnail href=\"" + DirListModule.EscapeFileName(nextvpN) + hext + "?action=CreatePreviewPage&amp;File=" + Uri.EscapeDataString(fnN)
+		                               + parametersText + "\">\n<img class=thumbnail name=\"nextimg\" src=\"" + DirListModule.EscapeFileName(nextvpN) + hext + "?action=CreateThumbnail&amp;File=" + Uri.EscapeDataString(fnN)
+		                               + parametersText + "\"><br>▶</A><br>\n<a href=\"" + DirListModule.EscapeFileName(nextvpN) + hext + "?action=CreateOriginal&amp;File=" + Uri.EscapeDataString(fnN) + "\">" + HttpUtility.HtmlEncode(Path.GetFileName(fnN))
+		                               + "</a>/<a href=\"" + DirListModule.EscapeFileName(nextvpN) + "\">" + HttpUtility.HtmlEncode(Path.GetFileName(nextvpN)) + "</a>\n");
 		            }
 		        }
 		        response.Write("</li>\n");
@@ -283,9 +284,9 @@ namespace DirListModule
 		        writeKeyEventProcessor(hext, context, virtualPath, nextvpP, fnP, nextvpN, fnN, "CreatePreviewPage");
 			    response.Write("<script type=\"text/javascript\">function loadThumbnail(){\n");
 		        if (fnP != null)
-		        response.Write("document.previmg.src = \"" + DirListModule.EscapeFileName(fnP) + hext + "?action=CreateThumbnail" + parametersText + "\"\n");
+		        response.Write("document.previmg.src = \"" + DirListModule.EscapeFileName(nextvpP) + hext + "?action=CreateThumbnail&File=" + Uri.EscapeDataString(fnP) + parametersText + "\"\n");
                 if (fnN != null)
-				response.Write("document.nextimg.src = \"" + DirListModule.EscapeFileName(fnN) + hext + "?action=CreateThumbnail" + parametersText + "\"\n");
+				response.Write("document.nextimg.src = \"" + DirListModule.EscapeFileName(nextvpN) + hext + "?action=CreateThumbnail&File=" + Uri.EscapeDataString(fnN) + parametersText + "\"\n");
 		        response.Write("}\nsetTimeout(\"loadThumbnail()\", 500);\n");
 				response.Write("</script>\n");
 		        response.Write("</body></html>");
@@ -303,17 +304,17 @@ namespace DirListModule
 			HttpResponse response = context.Response;
 			string parametersText = GetParametersText(request);
 		    response.Write("<!DOCTYPE HTML><html><head><meta http-equiv=\"content-type\" content=\"text/html; charset=UTF-8\">"
-		                   + "<title>" + Path.GetFileName(realPath) + "</title>");
+		                   + "<title>" + HttpUtility.HtmlEncode(Path.GetFileName(realPath)) + "</title>");
 		    DirListModule.GetPhysicalThemeDir(context);
 		    string themeDir = DirListModule.GetThemeDirectory(context);
-		    string stDir = request.ApplicationPath + "/" + themeDir.Replace("\\", "/");
+		    string stDir = request.ApplicationPath.TrimEnd('/') + "/" + themeDir.Replace("\\", "/");
 		    string custom = "";
 			response.Write(custom);
 			string stc = stDir + "style.css";
 			string stj = stDir + "style.ashx?" + parametersText;
 		    response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + stc + "\">\n"
 			               + "<link rel=\"stylesheet\" type=\"text/css\" href=\"" + stj + "\">\n");
-		    String jsDir = context.Request.ApplicationPath + "/themes/";
+		    String jsDir = context.Request.ApplicationPath.TrimEnd('/') + "/themes/";
 		    response.Write("<script src=\"" + jsDir + "jquery.js\" type=\"text/javascript\"></script>\n" +
 		        "<script src=\"" + jsDir + "jquery.lazyload.js\" type=\"text/javascript\"></script>\n");
 		    response.Write("<script type=\"text/javascript\">$(function(){$(\"img.thumbnail\").lazyload({ threshold : 200, effect : \"fadeIn\" });});</script>\n");
@@ -323,7 +324,7 @@ namespace DirListModule
 		        string fn = Uri.UnescapeDataString(request.QueryString.Get("File"));
 		        int pos = request.Path.Length;
                 var dirs = request.Path.Split('/');
-                String linkDir = "http://" + request.Url.Host;
+                String linkDir = request.Url.GetLeftPart(UriPartial.Authority);
 		        response.Write("<h3>フルビュー : ");
 		        int i;
 		        for (i = 0; i < dirs.Length; i++)
@@ -331,13 +332,13 @@ namespace DirListModule
 		            if (i == dirs.Length - 1)
 		            {
 		                response.Write("<a href=\"" + DirListModule.EscapeFileName(virtualPath) + hext + "?action=CreateListingPage" + parametersText + "\">"
-		                               + dirs[i].Substring(0, dirs[i].Length - hext.Length) + "</a>►<a href=\"" + DirListModule.EscapeFileName(virtualPath)
+		                               + HttpUtility.HtmlEncode(dirs[i].Substring(0, dirs[i].Length - hext.Length)) + "</a>►<a href=\"" + DirListModule.EscapeFileName(virtualPath)
 		                               + hext + "?action=CreateOriginal&amp;File=" + Uri.EscapeDataString(fn) + "\">" + HttpUtility.HtmlEncode(fn) + "</a>");
 		            }
 		            else
 		            {
-		                linkDir += dirs[i];
-		                response.Write("<a href=\"" + linkDir + "/?" + parametersText + "\">" + dirs[i] + "►</a>");
+		                linkDir += Uri.EscapeDataString(dirs[i]);
+		                response.Write("<a href=\"" + linkDir + "/?" + parametersText + "\">" + HttpUtility.HtmlEncode(dirs[i]) + "►</a>");
 		                linkDir += "/";
 		            }
 		        }
@@ -405,7 +406,7 @@ namespace DirListModule
 		        }
 		        response.Write("</h6>");
                 var plugin = ContentsHandler.FindSuitableContentsHanderPlugin(context, virtualPath, realPath, fn);
-                string prnurl = "<a href=\"" + DirListModule.EscapeFileName(virtualPath) + "\">" + virtualPath + "</a>";
+                string prnurl = "<a href=\"" + DirListModule.EscapeFileName(virtualPath) + "\">" + HttpUtility.HtmlEncode(virtualPath) + "</a>";
                 if (plugin != null)
                 {
                     prnurl = plugin.CreateFullViewLink(context, virtualPath, realPath, fn);
@@ -464,6 +465,6 @@ namespace DirListModule
 		}
         private static IContentsHanderPlugin defaultContentsHandler = new DefaultContentsHandler();
         private static IContentsHanderPlugin[] ContentsHandlers = new IContentsHanderPlugin[0];
-        private static Dictionary<KeyValuePair<String, String>, IContentsHanderPlugin> supportedExtensions = new Dictionary<KeyValuePair<string, string>, IContentsHanderPlugin>();
+        private static ConcurrentDictionary<KeyValuePair<String, String>, IContentsHanderPlugin> supportedExtensions = new ConcurrentDictionary<KeyValuePair<string, string>, IContentsHanderPlugin>();
 	}
 }

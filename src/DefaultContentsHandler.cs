@@ -119,6 +119,7 @@ namespace DirListModule
                         using (Stream imageStream = new MemoryStream())
                         {
                             archivedFile.WriteTo(imageStream);
+                            imageStream.Position = 0;
 
                             using (Bitmap image = new Bitmap(imageStream))
                             { 
@@ -215,6 +216,7 @@ namespace DirListModule
                         using (Stream imageStream = new MemoryStream())
                         {
                             archivedFile.WriteTo(imageStream);
+                            imageStream.Position = 0;
 
                             using (Bitmap sourceImage = new Bitmap(imageStream))
                             {
@@ -293,6 +295,7 @@ namespace DirListModule
                         using (Stream imageStream = new MemoryStream())
                         {
                             archivedFile.WriteTo(imageStream);
+                            imageStream.Position = 0;
 
                             using (Bitmap sourceImage = new Bitmap(imageStream))
                             {

@@ -62,7 +62,7 @@ namespace DirListModule
             result = jwpHandleExtensions.FirstOrDefault(e => e.Equals(realExt, StringComparison.OrdinalIgnoreCase));
             if (result != null)
             {
-                var flowpSWFlocation = context.Request.ApplicationPath + "/jwp";
+                var flowpSWFlocation = context.Request.ApplicationPath.TrimEnd('/') + "/jwp";
                 return @"<script type=""text/javascript"" src=""" + flowpSWFlocation + @"/jwplayer.js""></script>
 <div id=""previewElement"">読み込み中...</div><script type=""text/javascript"">
 jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + imageSize * 3 / 4 + @", width: " + imageSize + @" }); </script>";
@@ -71,7 +71,7 @@ jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + 
             result = flowpHandleExtensions.FirstOrDefault(e => e.Equals(realExt, StringComparison.OrdinalIgnoreCase));
             if (result != null)
             {
-                var flowpSWFlocation = context.Request.ApplicationPath + "/flowp";
+                var flowpSWFlocation = context.Request.ApplicationPath.TrimEnd('/') + "/flowp";
                 return @"<script src=""" + flowpSWFlocation + @"/flowplayer.min.js""></script>
 <a href=""" + fileEscaped + @"""style=""display:block;width:" + imageSize + @"px;height:" + imageSize * 3 / 4 + @"px;"" id=""player""></a>
 <script language=""JavaScript"">flowplayer(""player"", """ + flowpSWFlocation + @"/flowplayer.swf"",{ clip:  { autoPlay: false, autoBuffering: true }});
@@ -113,7 +113,7 @@ jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + 
             result = jwpHandleExtensions.FirstOrDefault(e => e.Equals(realExt, StringComparison.OrdinalIgnoreCase));
             if (result != null)
             {
-                var flowpSWFlocation = context.Request.ApplicationPath + "/jwp";
+                var flowpSWFlocation = context.Request.ApplicationPath.TrimEnd('/') + "/jwp";
                 return @"<script type=""text/javascript"" src=""" + flowpSWFlocation + @"/jwplayer.js""></script>
 <div id=""previewElement"">読み込み中...</div><script type=""text/javascript"">
 jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + 480 + @", width: " + 480 + @" }); </script>";
@@ -122,7 +122,7 @@ jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + 
             result = flowpHandleExtensions.FirstOrDefault(e => e.Equals(realExt, StringComparison.OrdinalIgnoreCase));
             if (result != null)
             {
-                var flowpSWFlocation = context.Request.ApplicationPath + "/flowp";
+                var flowpSWFlocation = context.Request.ApplicationPath.TrimEnd('/') + "/flowp";
                 return @"<script src=""" + flowpSWFlocation + @"/flowplayer.min.js""></script>
 <a href=""" + fileEscaped + @"""style=""display:block;width:" + 640 + @"px;height:" + 480 + @"px;"" id=""player""></a>
 <script language=""JavaScript"">flowplayer(""player"", """ + flowpSWFlocation + @"/flowplayer.swf"",{ clip:  { autoPlay: false, autoBuffering: true }});
@@ -156,19 +156,21 @@ jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + 
             string result = null;
             try
             {
-                var img = Image.FromFile(realImagePath);
-                var items = img.PropertyItems;
-
-                foreach (var item in items)
+                using (var img = Image.FromFile(realImagePath))
                 {
-                    if (item.Id == 272 || item.Id == 271 || item.Id == 306)
+                    var items = img.PropertyItems;
+
+                    foreach (var item in items)
                     {
-                        var index = Array.IndexOf(item.Value, (byte)0);
-                        if (index < 0)
+                        if (item.Id == 272 || item.Id == 271 || item.Id == 306)
                         {
-                            index = item.Value.Length;
+                            var index = Array.IndexOf(item.Value, (byte)0);
+                            if (index < 0)
+                            {
+                                index = item.Value.Length;
+                            }
+                            result += Encoding.ASCII.GetString(item.Value, 0, index) + ", ";
                         }
-                        result += Encoding.ASCII.GetString(item.Value, 0, index) + ", ";
                     }
                 }
             }
@@ -240,9 +242,9 @@ jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + 
                 context.Response.ContentType = "image/jpeg";
                 using (Bitmap bmp = ImageExtractor.GetThumbnail(realPath, imageSize))
                 {
-                    ok = false;
                     if (bmp != null)
                     {
+                        ok = false;
                         bmp.Save(context.Response.OutputStream, ImageFormat.Jpeg);
                     }
                 }

@@ -56,7 +56,7 @@ namespace DirListModule
                     string dirTheme = GetPhysicalThemeDir(context);
                     // The theme folder is turned into a URL under the application. For example,
                     // ApplicationPath "/app" and a setting of "themes" give "/app/themes/".
-                    string urlTheme = request.ApplicationPath + "/" + GetThemeDirectory(context).Replace(@"\", @"/");
+                    string urlTheme = request.ApplicationPath.TrimEnd('/') + "/" + GetThemeDirectory(context).Replace(@"\", @"/");
                     // The parameter string is attribute-encoded once here, then reused in both the
                     // stylesheet link and the breadcrumb links.
                     string parametersText = HttpUtility.HtmlAttributeEncode(ImageHandlerBase.GetParametersText(request));
@@ -69,7 +69,7 @@ namespace DirListModule
 
                     response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + urlStyleSheet + "\">\n");
                     response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + urlStyleHandler + "\">\n");
-                    string urlJQuery = context.Request.ApplicationPath + "/themes/";
+                    string urlJQuery = context.Request.ApplicationPath.TrimEnd('/') + "/themes/";
                     response.Write("<script src=\"" + urlJQuery + "jquery.js\" type=\"text/javascript\"></script>\n" +
                         "<script src=\"" + urlJQuery + "jquery.lazyload.js\" type=\"text/javascript\"></script>\n");
                     // All thumbnails on the page use class "thumbnail", and this single call wires
@@ -81,7 +81,7 @@ namespace DirListModule
 
                     char[] delimIter = { '/' };
                     string[] str = request.Path.Split(delimIter);
-                    string pass = "http://" + request.Url.Host;
+                    string pass = request.Url.GetLeftPart(UriPartial.Authority);
                     response.Write("<h3>フォルダ : ");
                     for (int i = 0; i < str.Length - 1; i++)
                     {
@@ -233,14 +233,14 @@ namespace DirListModule
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.ToString();
+                return null;
             }
 
 
             // A null result means there is no further viewable file in this folder or in any later
-            // sibling folder.
+            // sibling folder, or that they could not be read.
             return null;
         }
 
@@ -300,7 +300,7 @@ namespace DirListModule
                                 currentDirVirtualRoot = currentVirtualFilePath.Substring(0, idx + 1);
                             }
 
-                            if (!h.CanHandleContents(context, currentDirVirtualRoot + siblingsFile, System.IO.Path.Combine(currentRealDirPath, siblingsFile), null))
+                            if (!h.CanHandleContents(context, currentDirVirtualRoot + System.IO.Path.GetFileName(siblingsFile), System.IO.Path.Combine(currentRealDirPath, siblingsFile), null))
                                 continue;
 
                             var newFileName = System.IO.Path.GetFileName(siblingsFile);
@@ -417,7 +417,7 @@ namespace DirListModule
                 string urlPath = HttpUtility.HtmlAttributeEncode(EscapeFileName(currentPath));
                 string displayName = HttpUtility.HtmlEncode(info.Name);
 
-                switch (attributes)
+                switch (attributes & FileAttributes.Directory)
                 {
                     case FileAttributes.Directory:
                         {

@@ -58,12 +58,14 @@ namespace DirListModule
 					out pchEaten,
 					out pidl,
 					IntPtr.Zero);
-				// BindToObject returns a raw interface pointer, so the wrapper is built here; psf
-				// is not released separately after that.
+				// BindToObject returns a raw interface pointer, so the wrapper is built here; the
+				// wrapper holds its own reference, so the one on psf is released.
 				var riid = typeof(IShellFolder).GUID;
 				IntPtr psf;
 				desktop.BindToObject(pidl, IntPtr.Zero, ref riid, out psf);
-				return (IShellFolder)Marshal.GetObjectForIUnknown(psf);
+				var folder = (IShellFolder)Marshal.GetObjectForIUnknown(psf);
+				Marshal.Release(psf);
+				return folder;
 			}
 			finally
 			{
@@ -349,6 +351,7 @@ namespace DirListModule
 			/// Returns the HRESULT itself instead of throwing, which is why callers compare it with
 			/// zero.
 			/// </summary>
+			[PreserveSig]
 			IntPtr GetUIObjectOf(
 				IntPtr hwndOwner,
 				int cidl,

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Web;
 using System.IO;
@@ -21,7 +22,7 @@ namespace DirListModule
         /// <summary>
         /// Supported extentions. If not, DefaultImageHandler supports.
         /// </summary>
-        static Dictionary<string, IImageHanderPlugin> supportedExtensions = new Dictionary<string, IImageHanderPlugin>();
+        static ConcurrentDictionary<string, IImageHanderPlugin> supportedExtensions = new ConcurrentDictionary<string, IImageHanderPlugin>();
 
         internal static IImageHanderPlugin FindSuitableImageHanderPlugin(HttpContext context, string virtualPath, string realPath)
         {
@@ -39,7 +40,7 @@ namespace DirListModule
             }
             if (!supportedExtensions.ContainsKey(ext))
             {
-                supportedExtensions.Add(ext, impl);
+                supportedExtensions.TryAdd(ext, impl);
             }
             return impl;
         }
@@ -115,14 +116,14 @@ namespace DirListModule
             response.Write("<!DOCTYPE HTML><html><head><meta http-equiv=\"content-type\" content=\"text/html; charset=UTF-8\">" +
                            "<title>" + HttpUtility.HtmlEncode(Path.GetFileName(realPath)) + "</title>");
             string myPhysicalDir = DirListModule.GetPhysicalThemeDir(context);
-            var dir = request.ApplicationPath + '/' + DirListModule.GetThemeDirectory(context).Replace("\\", "/");
+            var dir = request.ApplicationPath.TrimEnd('/') + '/' + DirListModule.GetThemeDirectory(context).Replace("\\", "/");
             string jsVirtualPath = "";
             response.Write(jsVirtualPath);
             string cssVirtualPath1 = dir + "style.css";
             string cssVirtualPath2 = dir + "style.ashx?" + parameters;
             response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + cssVirtualPath1 + "\">\n");
             response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + cssVirtualPath2 + "\">\n");
-            string js = context.Request.ApplicationPath + "/themes/";
+            string js = context.Request.ApplicationPath.TrimEnd('/') + "/themes/";
             response.Write("<script src=\"" + js + "jquery.js\" type=\"text/javascript\"></script>\n" +
                            "<script src=\"" + js + "jquery.lazyload.js\" type=\"text/javascript\"></script>\n");
             response.Write("<script type=\"text/javascript\">$(function(){" +
@@ -132,7 +133,7 @@ namespace DirListModule
             {
                 int len = request.Path.Length;
                 string[] parts = request.Path.Split('/');
-                string href = "http://" + request.Url.Host;
+                string href = request.Url.GetLeftPart(UriPartial.Authority);
                 response.Write("<h3>プレビュー : ");
                 for (int i = 0; i < parts.Length; i++)
                 {
@@ -143,7 +144,7 @@ namespace DirListModule
                     }
                     else
                     {
-                        href += parts[i];
+                        href += Uri.EscapeDataString(parts[i]);
                         response.Write("<a href=\"" + HttpUtility.HtmlAttributeEncode(href + "/?" + parameters) + "\">" + HttpUtility.HtmlEncode(parts[i]) + "►</a>");
                         href += "/";
                     }
@@ -157,14 +158,14 @@ namespace DirListModule
                     response.Write("<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" class=thumbnail href=\"" + DirListModule.EscapeFileName(previewpage_prev, null) + ImageHandlerExt + "?action=CreatePreviewPage" + parameters + "\">\n" +
                                     "<img title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" class=thumbnail src=\"" + dir + "loading.gif\" name=\"previmg\" data-original=\"" + DirListModule.EscapeFileName(previewpage_prev, null) + ImageHandlerExt + "?action=CreateThumbnail" + parameters + "\">" +
                                     "<br>◀</A><br>\n" +
-                                    "<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + DirListModule.EscapeFileName(previewpage_prev, null) + "\">" + Path.GetFileName(previewpage_prev) + "</a>\n");
+                                    "<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + DirListModule.EscapeFileName(previewpage_prev, null) + "\">" + HttpUtility.HtmlEncode(Path.GetFileName(previewpage_prev)) + "</a>\n");
                 }
                 response.Write("</li>\n");
 
 
 
                 response.Write("<li class=\"li_preview\">\n");
-                string tag = "<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + virtualPath + "?action=CreateFullViewPage" + parameters + "\">" + virtualPath + "</a>";
+                string tag = "<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + virtualPath + ImageHandlerExt + "?action=CreateFullViewPage" + parameters + "\">" + virtualPath + "</a>";
 
                 IImageHanderPlugin impl = FindSuitableImageHanderPlugin(context, virtualPath, realPath);
                 if (impl != null)
@@ -173,7 +174,7 @@ namespace DirListModule
                 }
                 response.Write(tag + 
                                "<br><br>" +
-                               "<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + DirListModule.EscapeFileName(virtualPath, null) + "\">[オリジナル ファイルを開く]</a>");
+                               "<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + virtualPath + "\">[オリジナル ファイルを開く]</a>");
                 response.Write("</li>\n");
 
                 string previewpage_next = DirListModule.GetNextFileUrl(context, virtualPath, realPath, false);       // next
@@ -183,7 +184,7 @@ namespace DirListModule
                     response.Write("<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" class=thumbnail href=\"" + DirListModule.EscapeFileName(previewpage_next, null) + ImageHandlerExt + "?action=CreatePreviewPage" + parameters + "\">\n" +
                                     "<img title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" class=thumbnail src=\"" + dir + "loading.gif\" name=\"nextimg\" data-original=\"" + DirListModule.EscapeFileName(previewpage_next, null) + ImageHandlerExt + "?action=CreateThumbnail" + parameters + "\">" +
                                     "<br>▶</A><br>\n" +
-                                    "<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + DirListModule.EscapeFileName(previewpage_next, null) + "\">" + Path.GetFileName(previewpage_next) + "</a>\n");
+                                    "<a title=\"" + DirListModule.GetFileInfomation(realPath, null) + "\" href=\"" + DirListModule.EscapeFileName(previewpage_next, null) + "\">" + HttpUtility.HtmlEncode(Path.GetFileName(previewpage_next)) + "</a>\n");
 
                 }
                 response.Write("</li>\n");
@@ -218,14 +219,14 @@ namespace DirListModule
             response.Write("<!DOCTYPE HTML><html><head><meta http-equiv=\"content-type\" content=\"text/html; charset=UTF-8\">" +
                            "<title>" + HttpUtility.HtmlEncode(Path.GetFileName(realPath)) + "</title>");
             string myPhysicalDir = DirListModule.GetPhysicalThemeDir(context);
-            var dir = request.ApplicationPath + '/' + DirListModule.GetThemeDirectory(context).Replace("\\", "/");
+            var dir = request.ApplicationPath.TrimEnd('/') + '/' + DirListModule.GetThemeDirectory(context).Replace("\\", "/");
             string jsVirtualPath = "";
             response.Write(jsVirtualPath);
             string cssVirtualPath1 = dir + "style.css";
             string cssVirtualPath2 = dir + "style.ashx?" + parameters;
             response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + cssVirtualPath1 + "\">\n");
             response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + cssVirtualPath2 + "\">\n");
-            string js = context.Request.ApplicationPath + "/themes/";
+            string js = context.Request.ApplicationPath.TrimEnd('/') + "/themes/";
             response.Write("<script src=\"" + js + "jquery.js\" type=\"text/javascript\"></script>\n" +
                            "<script src=\"" + js + "jquery.lazyload.js\" type=\"text/javascript\"></script>\n");
             response.Write("<script type=\"text/javascript\">$(function(){" +
@@ -235,18 +236,18 @@ namespace DirListModule
             {
                 int len = request.Path.Length;
                 string[] parts = request.Path.Split('/');
-                string href = "http://" + request.Url.Host;
+                string href = request.Url.GetLeftPart(UriPartial.Authority);
                 response.Write("<h3>フルビュー : ");
                 for (int i = 0; i < parts.Length; i++)
                 {
                     if (i == (parts.Length - 1))
                     {
                         href += parts[i].Substring(0, parts[i].Length - ImageHandlerExt.Length);
-                        response.Write("<a href=\"" + HttpUtility.HtmlAttributeEncode(href) + "\">" + HttpUtility.HtmlEncode(parts[i].Substring(0, parts[i].Length - ImageHandlerExt.Length)) + "</a>");
+                        response.Write("<a href=\"" + HttpUtility.HtmlAttributeEncode(DirListModule.EscapeFileName(href, null)) + "\">" + HttpUtility.HtmlEncode(parts[i].Substring(0, parts[i].Length - ImageHandlerExt.Length)) + "</a>");
                     }
                     else
                     {
-                        href += parts[i];
+                        href += Uri.EscapeDataString(parts[i]);
                         response.Write("<a href=\"" + HttpUtility.HtmlAttributeEncode(href + "/?" + parameters) + "\">" + HttpUtility.HtmlEncode(parts[i]) + "►</a>");
                         href += "/";
                     }

@@ -193,7 +193,7 @@ static HRESULT BindToObject(Obj *self, const WCHAR *pidl, void *pbc, const GUID 
 
 /* A thumbnail provider for an item that libgdiplus can decode; an error otherwise, as the shell
  * answers for a file type without a thumbnail handler. */
-static HRESULT GetUIObjectOf(Obj *self, void *hwndOwner, int cidl, WCHAR **apidl, const GUID *riid, int *prgfInOut, void **ppvOut, intptr_t *result)
+static HRESULT GetUIObjectOf(Obj *self, void *hwndOwner, int cidl, WCHAR **apidl, const GUID *riid, int *prgfInOut, void **ppvOut)
 {
 	void *image;
 	if (memcmp(riid, &IID_IThumbnailProvider, sizeof(GUID)))
@@ -203,7 +203,6 @@ static HRESULT GetUIObjectOf(Obj *self, void *hwndOwner, int cidl, WCHAR **apidl
 		return E_FAIL;
 	GdipDisposeImage(image);
 	*ppvOut = newObj(thumbnailVtbl, wjoin(NULL, apidl[0]));
-	*result = S_OK;
 	return S_OK;
 }
 

@@ -16,6 +16,8 @@ public class FileTests(SiteFixture site)
         File.WriteAllText(Path.Combine(path, "page.html"), "<html></html>");
         File.WriteAllBytes(Path.Combine(path, "notes.txt"), new byte[1536]);
         Directory.CreateDirectory(Path.Combine(path, "sub"));
+        // A name starting with a dot makes the folder hidden as well.
+        Directory.CreateDirectory(Path.Combine(path, ".more"));
 
         var html = site.Get(name + "/");
 
@@ -29,6 +31,8 @@ public class FileTests(SiteFixture site)
         Assert.Contains("href=\"notes.txt\"><img title=\"\r\n\tサイズ:\t1.50 KB\r\n\t修正日時:\t", html);
         Assert.Contains("src=\"/files/themes/unknownIcon.jpg\"><br>notes.txt", html);
         Assert.Contains("data-original=\"sub.dirh?action=CreateThumbnail", html);
+        Assert.Contains("data-original=\".more.dirh?action=CreateThumbnail", html);
+        Assert.Contains($"<a href=\"{site.Client.BaseAddress}{name}?&amp;PreviewSize=600", html);
         Assert.True(html.IndexOf(">book.zip<") < html.IndexOf(">clip.mp4<") && html.IndexOf(">photo.bmp<") < html.IndexOf(">sub</a>"), html);
     }
 
@@ -87,6 +91,7 @@ public class FileTests(SiteFixture site)
         Assert.Contains($"class=preview src=\"{a}a2.bmp.imgh?action=CreatePreview&", preview);
         Assert.Contains($"if(keycode == 37){{ location.href = \"{a}a1.bmp.imgh?action=CreatePreviewPage", preview);
         Assert.Contains($"if(keycode == 39){{ location.href = \"/files/{name}/b/b1.bmp.imgh?action=CreatePreviewPage", preview);
+        Assert.Contains($"<a href=\"{site.Client.BaseAddress}{name}/?&amp;PreviewSize=600", preview);
         Assert.Contains($"href=\"{a}a2.bmp.imgh?action=CreatePreviewPage", first);
         Assert.Contains($"href=\"/files/{name}/d/d1.bmp.imgh?action=CreatePreviewPage", first);
     }
@@ -95,11 +100,12 @@ public class FileTests(SiteFixture site)
     public void MoviePreviewPageHoldsThePlayer()
     {
         var name = site.NewFolder(out var path);
-        File.WriteAllBytes(Path.Combine(path, "clip.wmv"), new byte[100]);
+        File.WriteAllBytes(Path.Combine(path, "my clip.wmv"), new byte[100]);
 
-        var page = site.Get(name + "/clip.wmv.imgh?action=CreatePreviewPage&PreviewSize=400");
+        var page = site.Get(name + "/my clip.wmv.imgh?action=CreatePreviewPage&PreviewSize=400");
 
-        Assert.Contains($"<object classid=\"CLSID:6BF52A52-394A-11d3-B153-00C04F79FAA6\"id=\"player\" width=\"400\" height=\"300\"><param name=\"url\"value=\"/files/{name}/clip.wmv\"", page);
+        Assert.Contains($"<object classid=\"CLSID:6BF52A52-394A-11d3-B153-00C04F79FAA6\"id=\"player\" width=\"400\" height=\"300\"><param name=\"url\"value=\"/files/{name}/my%20clip.wmv\"", page);
+        Assert.Contains($"href=\"/files/{name}/my%20clip.wmv\">[オリジナル ファイルを開く]</a>", page);
     }
 
     [Fact]
@@ -131,15 +137,18 @@ public class FileTests(SiteFixture site)
     public void ArchiveListingPageHoldsItsImagesInOrder()
     {
         var name = site.NewFolder(out var path);
-        Zip(Path.Combine(path, "book.cbz"), ("p2.bmp", Bmp(4, 3)), ("readme.txt", new byte[3]), ("p1.bmp", Bmp(4, 3)));
-        var book = $"/files/{name}/book.cbz.conh";
+        Directory.CreateDirectory(Path.Combine(path, "a b"));
+        Zip(Path.Combine(path, "a b", "book.cbz"), ("p2.bmp", Bmp(4, 3)), ("readme.txt", new byte[3]), ("p1.bmp", Bmp(4, 3)), ("<i>.bmp", Bmp(4, 3)));
+        var book = $"/files/{name}/a b/book.cbz.conh";
 
-        var page = site.Get(name + "/book.cbz.conh?action=CreateListingPage");
+        var page = site.Get(name + "/a b/book.cbz.conh?action=CreateListingPage");
 
         var p1 = page.IndexOf($"href=\"{book}?action=CreatePreviewPage&amp;File=p1.bmp");
         Assert.True(p1 > 0 && page.IndexOf($"href=\"{book}?action=CreatePreviewPage&amp;File=p2.bmp") > p1, page);
         Assert.Contains($"data-original=\"{book}?action=CreateThumbnail&amp;File=p2.bmp", page);
-        Assert.Contains($"<a href={book}?action=CreateOriginal&amp;File=p1.bmp>p1.bmp</a>", page);
+        Assert.Contains($"<a href=\"{book}?action=CreateOriginal&amp;File=p1.bmp\">p1.bmp</a>/<a href=\"/files/{name}/a b/book.cbz\">book.cbz</a>", page);
+        Assert.Contains($"File=%3Ci%3E.bmp\">&lt;i&gt;.bmp</a>", page);
+        Assert.DoesNotContain("<i>", page);
         Assert.DoesNotContain("readme.txt", page);
     }
 
@@ -179,6 +188,7 @@ public class FileTests(SiteFixture site)
         Assert.Contains($"<img class=preview src=\"{x}CreatePreview&amp;File=x2.bmp", last);
         Assert.Contains($"if(keycode == 39){{ location.href = \"{y}CreatePreviewPage&File=y1.bmp", last);
         Assert.Contains($"title=\"\r\n\tサイズ:\t3.56 KB\r\n\t修正日時:\t", full);
+        Assert.Contains($"<a href=\"{site.Client.BaseAddress}{name}/?&PreviewSize=600", full);
         Assert.Contains($"class=full src=\"{y}CreateOriginal&amp;File=y1.bmp\"", full);
         Assert.Contains($"href=\"{y}CreateFullViewPage&amp;File=y1.bmp&PreviewSize=600&ThumbnailSize=170&FullFitWidth=100&FullFitHeight=0\">　⇔　</a>", full);
         Assert.Contains($"href=\"{x}CreateFullViewPage&amp;File=x2.bmp&PreviewSize=600&ThumbnailSize=170&FullFitWidth=0&FullFitHeight=0\">　◀　</a>", full);
@@ -200,6 +210,9 @@ public class FileTests(SiteFixture site)
         var books = site.GetBytes(name + "/books.dirh?action=CreateThumbnail&ThumbnailSize=100");
 
         Assert.Equal((100, 100), JpegSize(photos));
+        // The picture is drawn in the middle of the icon.
+        var middle = StbImageSharp.ImageResult.FromMemory(photos, StbImageSharp.ColorComponents.Grey);
+        Assert.True(middle.Data[30 * middle.Width + 30] < 60, "no cover in the middle of the folder icon");
         Assert.NotEqual(plain, photos);
         Assert.NotEqual(plain, books);
     }
