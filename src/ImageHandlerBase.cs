@@ -28,7 +28,7 @@ namespace DirListModule
                 int.TryParse(System.Configuration.ConfigurationManager.AppSettings["PreviewSize"], out imageSize);
             
             if (imageSize == 0)
-                imageSize = 600;
+                imageSize = DirListModule.DEFAULT_SIZE_PREVIEW_IMAGE;
 
             return imageSize;
         }
@@ -47,7 +47,7 @@ namespace DirListModule
                 int.TryParse(System.Configuration.ConfigurationManager.AppSettings["FullFitWidth"], out width);
 
             if (width == 0)
-                width = 0;
+                width = DirListModule.DEFAULT_FIT_WIDTH;
 
             return width;
         }
@@ -65,7 +65,7 @@ namespace DirListModule
                 int.TryParse(System.Configuration.ConfigurationManager.AppSettings["FullFitHeight"], out height);
 
             if (height == 0)
-                height = 0;
+                height = DirListModule.DEFAULT_FIT_HEIGHT;
 
             return height;
         }
@@ -95,7 +95,7 @@ namespace DirListModule
                 int.TryParse(System.Configuration.ConfigurationManager.AppSettings["ThumbnailSize"], out imageSize);
 
             if (imageSize == 0)
-                imageSize = 170;
+                imageSize = DirListModule.DEFAULT_SIZE_THUMBNAIL_IMAGE;
 
             return imageSize;
         }
