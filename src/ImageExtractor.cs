@@ -128,7 +128,7 @@ namespace DirListModule
 				int bitmapType;
 				if (hres == IntPtr.Zero)
 				{
-					thumbnailProvider = (object)obj as IThumbnailProvider;
+					thumbnailProvider = obj as IThumbnailProvider;
 					hres = thumbnailProvider.GetThumbnail(
 						size,
 						out hThumbnail,
@@ -152,7 +152,7 @@ namespace DirListModule
 
 					if (hres == IntPtr.Zero)
 					{
-						extractImage = (object)obj as IExtractImage;
+						extractImage = obj as IExtractImage;
 
 						// Now get the thumbnail by using IExtractImage
 						var pszPathBuffer = new StringBuilder(260);
