@@ -131,8 +131,6 @@ namespace DirListModule
 		    DirListModule.GetPhysicalThemeDir(context);
 		    string themeDir = DirListModule.GetThemeDirectory(context);
 		    string stDir = request.ApplicationPath.TrimEnd('/') + "/" + themeDir.Replace("\\", "/");
-		    string custom = "";
-			response.Write(custom);
 			string stc = stDir + "style.css";
 			string stj = stDir + "style.ashx?" + parametersText;
 			response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + stc + "\">\n"
@@ -198,8 +196,6 @@ namespace DirListModule
 		    DirListModule.GetPhysicalThemeDir(context);
 		    string themeDir = DirListModule.GetThemeDirectory(context);
 		    string stDir = request.ApplicationPath.TrimEnd('/') + "/" + themeDir.Replace("\\", "/");
-		    string custom = "";
-			response.Write(custom);
 			string stc = stDir + "style.css";
 			string stj = stDir + "style.ashx?" + parametersText;
 			response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + stc + "\">\n"
@@ -212,7 +208,6 @@ namespace DirListModule
 		    try
 		    {
 		        string fn = Uri.UnescapeDataString(request.QueryString.Get("File"));
-		        int pos = request.Path.Length;
                 var dirs = request.Path.Split('/');
                 String linkDir = request.Url.GetLeftPart(UriPartial.Authority);
 		        response.Write("<h3>プレビュー : ");
@@ -308,8 +303,6 @@ namespace DirListModule
 		    DirListModule.GetPhysicalThemeDir(context);
 		    string themeDir = DirListModule.GetThemeDirectory(context);
 		    string stDir = request.ApplicationPath.TrimEnd('/') + "/" + themeDir.Replace("\\", "/");
-		    string custom = "";
-			response.Write(custom);
 			string stc = stDir + "style.css";
 			string stj = stDir + "style.ashx?" + parametersText;
 		    response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + stc + "\">\n"
@@ -322,7 +315,6 @@ namespace DirListModule
 		    try
 		    {
 		        string fn = Uri.UnescapeDataString(request.QueryString.Get("File"));
-		        int pos = request.Path.Length;
                 var dirs = request.Path.Split('/');
                 String linkDir = request.Url.GetLeftPart(UriPartial.Authority);
 		        response.Write("<h3>フルビュー : ");

@@ -95,8 +95,6 @@ namespace DirListModule
             string contentsHandlerExtention = System.Configuration.ConfigurationManager.AppSettings["ContentsHandlerExt"];
             string virtualFilePath = request.Path.Substring(0, request.Path.Length - contentsHandlerExtention.Length);
             string fileName = Uri.UnescapeDataString(request.QueryString.Get("File"));
-            int previewImageSize = ImageHandlerBase.GetPreviewImageSize(request);
-            int imageSize = ImageHandlerBase.GetThumbnailImageSize(request);
             string exif = null;
             long fileSize = 0;
             DateTime? lastModifiedTime = null;
@@ -259,8 +257,6 @@ namespace DirListModule
         /// <param name="action">ContentsHandlingAction enum</param>
         public void HandleContents(HttpContext context, string virtualPath, string realPath, string archivedFileName, int imageSize, ContentsHandlingAction action)
         {
-            HttpRequest request = context.Request;
-
             try
             {
                 context.Response.ContentType = "image/jpeg";

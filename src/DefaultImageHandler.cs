@@ -180,7 +180,6 @@ jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + 
 
         public virtual void HandleImage(HttpContext context, string virtualPath, string realPath, int imageSize, ImageHandlingAction action)
         {
-            var request = context.Request;
             switch (action)
             {
                 case ImageHandlingAction.CreateThumbnail:

@@ -61,8 +61,6 @@ namespace DirListModule
                     // stylesheet link and the breadcrumb links.
                     string parametersText = HttpUtility.HtmlAttributeEncode(ImageHandlerBase.GetParametersText(request));
                     response.Write(@"<!DOCTYPE HTML><html><head><meta http-equiv=""content-type"" content=""text/html; charset=UTF-8""><title>" + HttpUtility.HtmlEncode(request.Path) + "</title>");
-                    string exheaderPath = "";
-                    response.Write(exheaderPath);
 
                     string urlStyleSheet = urlTheme + "style.css";
                     string urlStyleHandler = urlTheme + "style.ashx?" + parametersText;
@@ -324,7 +322,7 @@ namespace DirListModule
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 

@@ -115,10 +115,8 @@ namespace DirListModule
             int size = GetPreviewImageSize(request);
             response.Write("<!DOCTYPE HTML><html><head><meta http-equiv=\"content-type\" content=\"text/html; charset=UTF-8\">" +
                            "<title>" + HttpUtility.HtmlEncode(Path.GetFileName(realPath)) + "</title>");
-            string myPhysicalDir = DirListModule.GetPhysicalThemeDir(context);
+            DirListModule.GetPhysicalThemeDir(context);
             var dir = request.ApplicationPath.TrimEnd('/') + '/' + DirListModule.GetThemeDirectory(context).Replace("\\", "/");
-            string jsVirtualPath = "";
-            response.Write(jsVirtualPath);
             string cssVirtualPath1 = dir + "style.css";
             string cssVirtualPath2 = dir + "style.ashx?" + parameters;
             response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + cssVirtualPath1 + "\">\n");
@@ -131,7 +129,6 @@ namespace DirListModule
             response.Write("</head><body>\n");
             try
             {
-                int len = request.Path.Length;
                 string[] parts = request.Path.Split('/');
                 string href = request.Url.GetLeftPart(UriPartial.Authority);
                 response.Write("<h3>プレビュー : ");
@@ -218,10 +215,8 @@ namespace DirListModule
             string parameters = ImageHandlerBase.GetParametersText(request);
             response.Write("<!DOCTYPE HTML><html><head><meta http-equiv=\"content-type\" content=\"text/html; charset=UTF-8\">" +
                            "<title>" + HttpUtility.HtmlEncode(Path.GetFileName(realPath)) + "</title>");
-            string myPhysicalDir = DirListModule.GetPhysicalThemeDir(context);
+            DirListModule.GetPhysicalThemeDir(context);
             var dir = request.ApplicationPath.TrimEnd('/') + '/' + DirListModule.GetThemeDirectory(context).Replace("\\", "/");
-            string jsVirtualPath = "";
-            response.Write(jsVirtualPath);
             string cssVirtualPath1 = dir + "style.css";
             string cssVirtualPath2 = dir + "style.ashx?" + parameters;
             response.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + cssVirtualPath1 + "\">\n");
@@ -234,7 +229,6 @@ namespace DirListModule
             response.Write("</head><body>\n");
             try
             {
-                int len = request.Path.Length;
                 string[] parts = request.Path.Split('/');
                 string href = request.Url.GetLeftPart(UriPartial.Authority);
                 response.Write("<h3>フルビュー : ");

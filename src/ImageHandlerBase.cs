@@ -126,7 +126,6 @@ namespace DirListModule
 
         public static void HandleStaticImage(HttpContext context, string fileName, int imageSize, Bitmap overlayImage = null)
         {
-            HttpRequest request = context.Request;
             HttpResponse response = context.Response;
 
             try
