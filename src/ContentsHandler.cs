@@ -437,7 +437,7 @@ namespace DirListModule
 		    }
 		}
 
-		private static void writeKeyEventProcessor(String hext, HttpContext context, String virtualPath, String nextVirtualPath, String prevfn, String prevVirtualPath, String nextfn, String action)
+		private static void writeKeyEventProcessor(String hext, HttpContext context, String virtualPath, String prevVirtualPath, String prevfn, String nextVirtualPath, String nextfn, String action)
 		{
 			HttpRequest request = context.Request;
 			HttpResponse response = context.Response;
@@ -446,11 +446,11 @@ namespace DirListModule
 			response.Write("    if (e != null) { keycode = e.which; } else { keycode = event.keyCode; }\n");
 			if (prevfn != null)
 			{
-				response.Write("    if(keycode == 37){ location.href = \"" + DirListModule.EscapeFileName(nextVirtualPath) + hext + "?action=" + action + "&File=" + Uri.EscapeDataString(prevfn) + parametersText + "\";\n if (e != null) {  e.preventDefault(); e.stopPropagation(); }else{ event.returnValue = false; event.cancelBubble = true; } }\n");
+				response.Write("    if(keycode == 37){ location.href = \"" + DirListModule.EscapeFileName(prevVirtualPath) + hext + "?action=" + action + "&File=" + Uri.EscapeDataString(prevfn) + parametersText + "\";\n if (e != null) {  e.preventDefault(); e.stopPropagation(); }else{ event.returnValue = false; event.cancelBubble = true; } }\n");
 			}
 			if (nextfn != null)
 			{
-				response.Write("    if(keycode == 39){ location.href = \"" + DirListModule.EscapeFileName(prevVirtualPath) + hext + "?action=" + action + "&File=" + Uri.EscapeDataString(nextfn) + parametersText + "\";\n if (e != null) {  e.preventDefault(); e.stopPropagation(); }else{ event.returnValue = false; event.cancelBubble = true; } }\n");
+				response.Write("    if(keycode == 39){ location.href = \"" + DirListModule.EscapeFileName(nextVirtualPath) + hext + "?action=" + action + "&File=" + Uri.EscapeDataString(nextfn) + parametersText + "\";\n if (e != null) {  e.preventDefault(); e.stopPropagation(); }else{ event.returnValue = false; event.cancelBubble = true; } }\n");
 			}
 			response.Write("}\n");
             response.Write("</script>\n");
