@@ -62,8 +62,8 @@ namespace DirListModule
             result = jwpHandleExtensions.FirstOrDefault(e => e.Equals(realExt, StringComparison.OrdinalIgnoreCase));
             if (result != null)
             {
-                var flowpSWFlocation = context.Request.ApplicationPath.TrimEnd('/') + "/jwp";
-                return @"<script type=""text/javascript"" src=""" + flowpSWFlocation + @"/jwplayer.js""></script>
+                var jwpLocation = context.Request.ApplicationPath.TrimEnd('/') + "/jwp";
+                return @"<script type=""text/javascript"" src=""" + jwpLocation + @"/jwplayer.js""></script>
 <div id=""previewElement"">読み込み中...</div><script type=""text/javascript"">
 jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + imageSize * 3 / 4 + @", width: " + imageSize + @" }); </script>";
             }
@@ -113,8 +113,8 @@ jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + 
             result = jwpHandleExtensions.FirstOrDefault(e => e.Equals(realExt, StringComparison.OrdinalIgnoreCase));
             if (result != null)
             {
-                var flowpSWFlocation = context.Request.ApplicationPath.TrimEnd('/') + "/jwp";
-                return @"<script type=""text/javascript"" src=""" + flowpSWFlocation + @"/jwplayer.js""></script>
+                var jwpLocation = context.Request.ApplicationPath.TrimEnd('/') + "/jwp";
+                return @"<script type=""text/javascript"" src=""" + jwpLocation + @"/jwplayer.js""></script>
 <div id=""previewElement"">読み込み中...</div><script type=""text/javascript"">
 jwplayer(""previewElement"").setup({ file: """ + fileEscaped + @""",height: " + 480 + @", width: " + 480 + @" }); </script>";
             }

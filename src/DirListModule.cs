@@ -77,8 +77,8 @@ namespace DirListModule
 
                     response.Write("</head><body>\n");
 
-                    char[] delimIter = { '/' };
-                    string[] str = request.Path.Split(delimIter);
+                    char[] delimiter = { '/' };
+                    string[] str = request.Path.Split(delimiter);
                     string pass = request.Url.GetLeftPart(UriPartial.Authority);
                     response.Write("<h3>フォルダ : ");
                     for (int i = 0; i < str.Length - 1; i++)

@@ -156,9 +156,8 @@ namespace DirListModule
 
 						// Now get the thumbnail by using IExtractImage
 						var pszPathBuffer = new StringBuilder(260);
-						// pdwPriority in the signature; zero is passed in and the value coming
-						// back is not read.
-						var pchMaxLength = 0;
+						// Zero is passed in and the value coming back is not read.
+						var pdwPriority = 0;
 						// SCREEN renders for display and ASPECT asks the extractor to keep the
 						// file's aspect ratio inside the square, so the result can be smaller than
 						// size on one side.
@@ -168,7 +167,7 @@ namespace DirListModule
 						extractImage.GetLocation(
 							pszPathBuffer,
 							pszPathBuffer.Capacity,
-							ref pchMaxLength,
+							ref pdwPriority,
 							ref sz,
 							32,
 							ref dwFlags);
