@@ -147,10 +147,10 @@ namespace DirListModule
                                 int overlayOffsetX = sourceImage.Width / 2 - overlayImage.Width / 2;
                                 int overlayOffsetY = sourceImage.Height / 2 - overlayImage.Height / 2;
                                 g.DrawImage(overlayImage,
-                                    new Rectangle(overlayOffsetX,
-                                                  overlayOffsetY,
-                                                  overlayImage.Width,
-                                                  overlayImage.Height)
+                                    new Rectangle(sourceImage.Width / 2 + overlayOffsetX,
+                                                  sourceImage.Height / 2 + overlayOffsetY,
+                                                  overlayImage.Width / 2,
+                                                  overlayImage.Height / 2)
                                 );
                             }
                         }
@@ -171,10 +171,10 @@ namespace DirListModule
                                     int overlayOffsetX = resizedImage.Width / 2 - overlayImage.Width / 2;
                                     int overlayOffsetY = resizedImage.Height / 2 - overlayImage.Height / 2;
                                     g.DrawImage(overlayImage, 
-                                        new Rectangle(overlayOffsetX,
-                                                      overlayOffsetY,
-                                                      overlayImage.Width,
-                                                      overlayImage.Height)
+                                        new Rectangle(resizedImage.Width / 2 + overlayOffsetX,
+                                                      resizedImage.Height / 2 + overlayOffsetY,
+                                                      overlayImage.Width / 2 ,
+                                                      overlayImage.Height / 2)
                                     );
                                 }
                             }

@@ -210,9 +210,11 @@ public class FileTests(SiteFixture site)
         var books = site.GetBytes(name + "/books.dirh?action=CreateThumbnail&ThumbnailSize=100");
 
         Assert.Equal((100, 100), JpegSize(photos));
-        // The picture is drawn in the middle of the icon.
-        var middle = StbImageSharp.ImageResult.FromMemory(photos, StbImageSharp.ColorComponents.Grey);
-        Assert.True(middle.Data[30 * middle.Width + 30] < 60, "no cover in the middle of the folder icon");
+        // The picture is drawn at half size in the bottom-right corner; the icon still shows at the top left.
+        var icon = StbImageSharp.ImageResult.FromMemory(plain, StbImageSharp.ColorComponents.Grey);
+        var cover = StbImageSharp.ImageResult.FromMemory(photos, StbImageSharp.ColorComponents.Grey);
+        Assert.InRange(cover.Data[20 * cover.Width + 20], icon.Data[20 * icon.Width + 20] - 10, icon.Data[20 * icon.Width + 20] + 10);
+        Assert.True(cover.Data[95 * cover.Width + 95] < 60, "no picture in the bottom-right corner of the folder icon");
         Assert.NotEqual(plain, photos);
         Assert.NotEqual(plain, books);
     }
